@@ -1,0 +1,97 @@
+namespace Smart.Production.Wpf;
+
+using System.IO;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Security.Cryptography;
+
+public sealed class AccessControlService : IAccessControlService
+{
+    private readonly SecurityOptions _options;
+    private readonly IDialogService _dialogs;
+    private bool _isUnlocked;
+
+    public AccessControlService(SecurityOptions options, IDialogService dialogs)
+    {
+        _options = options;
+        _dialogs = dialogs;
+    }
+
+    public bool IsUnlocked => _isUnlocked;
+
+    public event Action? UnlockedChanged;
+
+    public bool EnsureUnlocked()
+    {
+        if (_isUnlocked)
+            return true;
+
+        var password = _dialogs.PromptForPassword(
+            "Gestion des fiches techniques",
+            "Saisissez le mot de passe pour modifier les fiches techniques.");
+        if (password == null)
+            return false;
+
+        if (!Verify(password))
+        {
+            _dialogs.ShowError("Accès refusé", "Mot de passe incorrect.");
+            return false;
+        }
+
+        _isUnlocked = true;
+        UnlockedChanged?.Invoke();
+        return true;
+    }
+
+    public void Lock()
+    {
+        if (!_isUnlocked)
+            return;
+
+        _isUnlocked = false;
+        UnlockedChanged?.Invoke();
+    }
+
+    public bool Verify(string password)
+    {
+        if (string.IsNullOrEmpty(password))
+            return false;
+
+        var hash = ComputeHash(_options.Salt, password);
+        return CryptographicOperations.FixedTimeEquals(
+            Encoding.UTF8.GetBytes(hash),
+            Encoding.UTF8.GetBytes(_options.PasswordHash ?? string.Empty));
+    }
+
+    public async Task ChangePasswordAsync(string newPassword, CancellationToken ct = default)
+    {
+        if (string.IsNullOrWhiteSpace(newPassword))
+            throw new ArgumentException("Le mot de passe ne peut pas être vide.", nameof(newPassword));
+
+        var hash = ComputeHash(_options.Salt, newPassword);
+
+        if (!string.IsNullOrEmpty(_options.SettingsFilePath) && File.Exists(_options.SettingsFilePath))
+        {
+            var root = JsonNode.Parse(await File.ReadAllTextAsync(_options.SettingsFilePath, ct)) as JsonObject
+                ?? throw new InvalidDataException("appsettings.json est illisible.");
+
+            if (root["Security"] is not JsonObject security)
+            {
+                security = new JsonObject();
+                root["Security"] = security;
+            }
+
+            security["Salt"] = _options.Salt;
+            security["PasswordHash"] = hash;
+
+            var json = root.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
+            await File.WriteAllTextAsync(_options.SettingsFilePath, json, ct);
+        }
+
+        _options.PasswordHash = hash;
+    }
+
+    public static string ComputeHash(string salt, string password)
+        => Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(salt + ":" + password)));
+}

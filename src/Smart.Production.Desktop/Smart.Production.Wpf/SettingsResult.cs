@@ -1,0 +1,3 @@
+namespace Smart.Production.Wpf;
+
+public sealed record SettingsResult(string DatabasePath, string ExportFolder);

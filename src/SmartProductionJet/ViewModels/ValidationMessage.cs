@@ -1,0 +1,5 @@
+namespace Smart.Production.Wpf;
+
+public sealed record ValidationMessage(
+    ValidationSeverity Severity,
+    string Text);
