@@ -3,8 +3,6 @@ using System.ComponentModel;
 using System.Windows.Data;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Smart.Production.Core;
-using Smart.Production.Data;
 
 namespace Smart.Production.Wpf;
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.InteropServices;
 
 namespace Smart.Production.Wpf;
@@ -128,21 +129,15 @@ public sealed class DaoCatalogRepository : ICatalogRepository
         var code = GetString(rs, "Code");
         if (string.IsNullOrWhiteSpace(code)) return null;
         
-        var item = typeof(T) == typeof(RawMaterial)
-             ? (dynamic)new RawMaterial()
-             : new FinishedProduct();
-
-        item.Code        = code;
-        item.Reference   = GetString(rs, "Ref");
-        item.Designation = GetString(rs, "Designation") ?? string.Empty;
-        item.UnitPrice   = GetDecimal(rs, "PMP");
-        item.Stock       = GetDecimal(rs, "Qte");
-
+        string? reference = GetString(rs, "Ref");
+        string designation = GetString(rs, "Designation") ?? string.Empty;
+        decimal unitPrice = GetDecimal(rs, "PMP");
+        decimal stock = GetDecimal(rs, "Qte");
         var productKey = (int)GetDecimal(rs, "ProdKey");
-        if (typeof(T) == typeof(RawMaterial))
-            ((RawMaterial)(object)item).ProductKey = productKey;
-        else
-            ((FinishedProduct)(object)item).ProductKey = productKey;
+
+        object item = typeof(T) == typeof(RawMaterial)
+            ? new RawMaterial { Code = code, Reference = reference, Designation = designation, UnitPrice = unitPrice, Stock = stock, ProductKey = productKey }
+            : new FinishedProduct { Code = code, Reference = reference, Designation = designation, UnitPrice = unitPrice, Stock = stock, ProductKey = productKey };
 
         return (T)item;
     }
