@@ -212,8 +212,12 @@ public class JobTests
         Assert.Equal(1, changes);
 
         await access.ChangePasswordAsync("nouveau");
-        var written = JsonNode.Parse(File.ReadAllText(options.SettingsFilePath))!["Security"]!["PasswordHash"]!.GetValue<string>();
-        Assert.Equal(AccessControlService.ComputeHash(options.Salt, "nouveau"), written);
+        var security = JsonNode.Parse(File.ReadAllText(options.SettingsFilePath))!["Security"]!;
+        var (salt, written) = (security["Salt"]!.GetValue<string>(), security["PasswordHash"]!.GetValue<string>());
+        // Sel propre au mot de passe, et non le sel partagé ; dérivation lente, et non un seul SHA-256.
+        Assert.NotEqual(new SecurityOptions().Salt, salt);
+        Assert.Equal(AccessControlService.ComputeHash(salt, "nouveau"), written);
+        Assert.NotEqual(Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(salt + ":nouveau"))), written);
         Assert.True(access.Verify("nouveau"));
         Assert.False(access.Verify("secret"));
 

@@ -69,7 +69,9 @@ public sealed class AccessControlService : IAccessControlService
         if (string.IsNullOrWhiteSpace(newPassword))
             throw new ArgumentException("Le mot de passe ne peut pas être vide.", nameof(newPassword));
 
-        var hash = ComputeHash(_options.Salt, newPassword);
+        // Un sel aléatoire propre à chaque mot de passe.
+        var salt = Convert.ToBase64String(RandomNumberGenerator.GetBytes(16));
+        var hash = ComputeHash(salt, newPassword);
 
         if (!string.IsNullOrEmpty(_options.SettingsFilePath) && File.Exists(_options.SettingsFilePath))
         {
@@ -82,16 +84,18 @@ public sealed class AccessControlService : IAccessControlService
                 root["Security"] = security;
             }
 
-            security["Salt"] = _options.Salt;
+            security["Salt"] = salt;
             security["PasswordHash"] = hash;
 
             var json = root.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
             await File.WriteAllTextAsync(_options.SettingsFilePath, json, ct);
         }
 
+        _options.Salt = salt;
         _options.PasswordHash = hash;
     }
 
+    /// <summary>Dérivation lente PBKDF2-SHA256 (600 000 itérations), pour rendre coûteux le cassage du hachage stocké.</summary>
     public static string ComputeHash(string salt, string password)
-        => Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(salt + ":" + password)));
+        => Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2(password, Encoding.UTF8.GetBytes(salt), 600_000, HashAlgorithmName.SHA256, 32));
 }

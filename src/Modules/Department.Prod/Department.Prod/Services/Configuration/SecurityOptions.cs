@@ -4,7 +4,7 @@ public sealed class SecurityOptions
 {
     public string Salt { get; set; } = "SELDEBEX-PRODUCTION";
 
-    // SHA-256(Salt + ":" + mot de passe), encodé en Base64.
+    // PBKDF2-SHA256(mot de passe, Salt, 600 000 itérations), encodé en Base64.
     // Modifiable via le changement de mot de passe (réecriture de appsettings.json).
     public string PasswordHash { get; set; } = "gFpU1OhAJCGVS7VaqlaHih84aAqBdOPFkd26b72UbXD=";
 
