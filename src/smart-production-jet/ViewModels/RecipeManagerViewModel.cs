@@ -187,8 +187,11 @@ public sealed partial class RecipeManagerViewModel : ObservableObject
         recipe.Changed -= OnRecipeChanged;
         Recipes.Remove(recipe);
         SelectedRecipe = Recipes.FirstOrDefault();
-        // Une suppression est persistée immédiatement : alignée sur l'enregistrement global.
-        if (await PersistAsync())
+        IsDirty = true;
+        // Une suppression est persistée immédiatement si les fiches sont valides : alignée sur l'enregistrement global.
+        if (Validate().Count > 0)
+            StatusMessage = "Fiche supprimée : corrigez les fiches non valides puis enregistrez.";
+        else if (await PersistAsync())
             StatusMessage = "Fiche supprimée et enregistrée.";
     }
 
