@@ -97,6 +97,7 @@ public sealed partial class MainViewModel : ObservableObject
             LoadCommand.NotifyCanExecuteChanged();
             ExportCommand.NotifyCanExecuteChanged();
             ManageRecipesCommand.NotifyCanExecuteChanged();
+            SettingsCommand.NotifyCanExecuteChanged();
             AddDatabaseCommand.NotifyCanExecuteChanged();
         }
     }
@@ -134,17 +135,19 @@ public sealed partial class MainViewModel : ObservableObject
     private bool CanExport() => !IsBusy && Batch.Count > 0;
 
     [RelayCommand(CanExecute = nameof(CanRun))]
-    public async Task LoadAsync()
+    public async Task<bool> LoadAsync()
     {
         IsBusy = true;
         StatusMessage = "Connexion à la base Access…";
         try
         {
             await _catalog.TestConnectionAsync();
-            _allProducts = await _catalog.GetFinishedProductsAsync();
-            _allMaterials = await _catalog.GetRawMaterialsAsync();
-            _allRecipes = await _recipes.GetAllAsync();
-            _recipeByCode = _allRecipes.ToDictionary(r => r.ProductCode, StringComparer.OrdinalIgnoreCase);
+            // Rien n'est remplacé tant que tout n'est pas lu : un échec laisse les données affichées cohérentes.
+            var products = await _catalog.GetFinishedProductsAsync();
+            var materials = await _catalog.GetRawMaterialsAsync();
+            var recipes = await _recipes.GetAllAsync();
+            var recipeByCode = recipes.ToDictionary(r => r.ProductCode, StringComparer.OrdinalIgnoreCase);
+            (_allProducts, _allMaterials, _allRecipes, _recipeByCode) = (products, materials, recipes, recipeByCode);
 
             _suspendRecalculation = true;
             AvailableProducts.Clear();
@@ -164,12 +167,14 @@ public sealed partial class MainViewModel : ObservableObject
             Recalculate();
             StatusMessage = $"{_allProducts.Count} produits finis, {_allMaterials.Count} matières premières, {_allRecipes.Count} fiches techniques chargées."
                 + (restored > 0 ? $" Production en cours restaurée ({restored} lignes)." : string.Empty);
+            return true;
         }
         catch (Exception ex)
         {
             _suspendRecalculation = false;
             StatusMessage = "Échec du chargement.";
             _dialogs.ShowError("Chargement des données", ex.Message);
+            return false;
         }
         finally { IsBusy = false; }
     }
@@ -243,8 +248,8 @@ public sealed partial class MainViewModel : ObservableObject
             await _settings.SetExportFolderAsync(result.ExportFolder);
             if (await _settings.SetDatabasePathAsync(result.DatabasePath))
             {
-                await LoadAsync();
-                StatusMessage = "Base de données changée. Données rechargées.";
+                if (await LoadAsync())
+                    StatusMessage = "Base de données changée. Données rechargées.";
             }
             else
             {
@@ -290,11 +295,18 @@ public sealed partial class MainViewModel : ObservableObject
 
         // Persister la production en cours avant de quitter la base courante.
         FlushState();
+        var previous = _settings.CurrentDatabase;
         try
         {
             await _settings.SwitchDatabaseAsync(target.Id);
-            await LoadAsync();
-            StatusMessage = $"Base « {target.Name} » chargée.";
+            if (await LoadAsync())
+                StatusMessage = $"Base « {target.Name} » chargée.";
+            else
+            {
+                // Chargement en échec : les données affichées sont restées celles de la base précédente.
+                await _settings.SwitchDatabaseAsync(previous.Id);
+                RevertSelectedDatabase();
+            }
         }
         catch (Exception ex)
         {

@@ -107,8 +107,18 @@ public sealed class AppSettingsService : IAppSettingsService
         if (target.Id == _activeDatabaseId)
             return;
 
+        string previousId = _activeDatabaseId;
         _activeDatabaseId = databaseId;
-        await PersistDatabasesAsync(ct);
+        try
+        {
+            await PersistDatabasesAsync(ct);
+        }
+        catch
+        {
+            // Enregistrement en échec : la base courante reste celle dont les chemins sont appliqués.
+            _activeDatabaseId = previousId;
+            throw;
+        }
         // Le catalogue DAO relit l'accès à chaque import : il suit donc la base active.
         _access.DatabasePath = target.DatabasePath;
         _access.Password = target.Password;
