@@ -1,5 +1,3 @@
-using Smart.Production.Wpf;
-
 namespace Smart.Production.Wpf;
 
 public sealed record AddDatabaseResult(string Name, string DatabasePath, string Password);

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Smart.Production.Wpf;
 
 namespace Smart.Production.Wpf;
 
