@@ -57,7 +57,7 @@ public partial class App : Application
 
         if (configuredDatabases.Count == 0)
         {
-            DatabaseProfile consensusProfile = new()
+            DatabaseProfile defaultProfile = new()
             {
                 Id = "default",
                 Name = "Base par défaut",
@@ -66,21 +66,18 @@ public partial class App : Application
                 RecipesPath = configuredRecipePath,
                 StatePath = configuredStatePath
             };
-            configuredDatabases.Add(consensusProfile);
-            configuredActiveId = consensusProfile.Id;
+            configuredDatabases.Add(defaultProfile);
+            configuredActiveId = defaultProfile.Id;
         }
 
         DatabaseProfile active = configuredDatabases
             .FirstOrDefault(d => d.Id == configuredActiveId) ?? configuredDatabases[0];
-        string? activeDatabaseId = active.Id;
         configuredAccess.DatabasePath = active.DatabasePath;
         configuredAccess.Password = active.Password;
-        string activeRecipesPath = active.RecipesPath;
-        string activeStatePath = active.StatePath;
 
         ServiceCollection services = new();
-        JsonRecipeRepository recipeRepository = new(activeRecipesPath);
-        JsonProductionStateStore stateStore = new(activeStatePath);
+        JsonRecipeRepository recipeRepository = new(active.RecipesPath);
+        JsonProductionStateStore stateStore = new(active.StatePath);
         services.AddSingleton(configuredAccess);
         services.AddSingleton(configuredExport);
         services.AddSingleton(configuredSecurity);
@@ -96,7 +93,7 @@ public partial class App : Application
             recipeRepository,
             stateStore,
             configuredDatabases,
-            activeDatabaseId!,
+            active.Id,
             databasesPersisted));
         services.AddSingleton<IAccessControlService, AccessControlService>();
         services.AddSingleton<INavigationService, NavigationService>();

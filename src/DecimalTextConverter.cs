@@ -7,14 +7,13 @@ public sealed class DecimalTextConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        var text = value switch
+        return value switch
         {
             decimal decimalValue => decimalValue.ToString("0.####", CultureInfo.InvariantCulture),
             double doubleValue => doubleValue.ToString("0.####", CultureInfo.InvariantCulture),
             null => string.Empty,
             _ => value.ToString() ?? string.Empty
         };
-        return text;
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
