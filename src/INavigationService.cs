@@ -12,5 +12,5 @@ public interface INavigationService
     SettingsResult? ShowSettings(string? databasePath, string? exportFolder);
 
     /// <summary>Ouvre l'ajout d'une base de production. Retourne la nouvelle base, ou <c>null</c> si annulé.</summary>
-    AddDatabaseResult ShowAddDatabase();
+    AddDatabaseResult? ShowAddDatabase();
 }

@@ -48,10 +48,10 @@ public sealed partial class RecipeManagerViewModel : ObservableObject
 
     public ICollectionView RecipesView { get; }
 
-    /// <summary>Catalogue des produits finis (<c>products.json</c>) pour le sélecteur.</summary>
+    /// <summary>Catalogue des produits finis (base Access) pour le sélecteur.</summary>
     public IReadOnlyList<FinishedProduct> Products { get; }
 
-    /// <summary>Catalogue des matières premières (<c>raw_materials.json</c>) pour le sélecteur.</summary>
+    /// <summary>Catalogue des matières premières (base Access) pour le sélecteur.</summary>
     public IReadOnlyList<RawMaterial> Materials { get; }
 
     /// <summary>
